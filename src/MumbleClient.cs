@@ -161,7 +161,8 @@ public class MumbleClient
 
     private void Handle(int type, byte[] payload)
     {
-        var r = new ProtoReader(payload);
+        // UDPTunnel carries a raw audio packet, not protobuf, so it is not parsed as one.
+        var r = new ProtoReader(type == MUdpTunnel ? Array.Empty<byte>() : payload);
         switch (type)
         {
             case MVersion:
@@ -183,7 +184,7 @@ public class MumbleClient
             case MServerSync:
             {
                 Session = (int)r.Varint(1);
-                Welcome = r.Str(4);
+                Welcome = r.Str(3);
                 _log($"语音登录成功 session={Session} 欢迎语: {Welcome}");
                 // 服务器马上就会推一串频道注册，频道表没到之前不能落位。
                 _ = Task.Run(async () =>
@@ -229,12 +230,8 @@ public class MumbleClient
                 break;
             }
             case MUdpTunnel:
-                // 服务器经 TCP 转发来的加密音频包（UDP 不通时走这里）
-                if (_crypt.Ready)
-                {
-                    var plain = _crypt.Decrypt(payload, -1);
-                    if (plain != null) HandleAudioPacket(plain);
-                }
+                // 服务器经 TCP 转发来的明文音频包（UDP 不通时走这里，TLS 已加密，不走 OCB）
+                HandleAudioPacket(payload);
                 break;
             default:
                 _unknownTypes++;
