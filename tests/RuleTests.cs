@@ -30,6 +30,7 @@ public class RuleTests
         var iv = (byte[])receiver.DecryptIv.Clone();
         Assert.Equal(plain[1], receiver.Decrypt(packets[1]));
         Assert.Equal(iv, receiver.DecryptIv);
+        Assert.Null(receiver.Decrypt(packets[1]));
 
         packets[3][2] ^= 1;
         Assert.Null(receiver.Decrypt(packets[3]));
