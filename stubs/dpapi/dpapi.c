@@ -12,7 +12,6 @@
 #include <pwd.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <unistd.h>
 #include <openssl/evp.h>
 #include <openssl/rand.h>
