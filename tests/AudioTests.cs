@@ -75,8 +75,14 @@ public class AudioTests(VoiceServer server)
         var speaker = WithVoice("CCA802");
         try
         {
-            tunnelled.Voice!.SendTestTone();
-            VoiceServer.WaitFor(() => speaker.Voice!.RecvFrames > 0, "隧道发出测试音");
+            // The receive loop and the sender race for each refused send, so tones go out until
+            // enough sends have failed for the client to switch to the tunnel.
+            int polls = 0;
+            VoiceServer.WaitFor(() =>
+            {
+                if (polls++ % 10 == 0) tunnelled.Voice!.SendTestTone();
+                return speaker.Voice!.RecvFrames > 0;
+            }, "隧道发出测试音");
             speaker.Voice!.SendTestTone();
             VoiceServer.WaitFor(() => tunnelled.Voice.RecvFrames > 0, "隧道收到测试音");
         }
