@@ -75,8 +75,8 @@ public class AudioTests(VoiceServer server)
         var speaker = WithVoice("CCA802");
         try
         {
-            // The receive loop and the sender race for each refused send, so tones go out until
-            // enough sends have failed for the client to switch to the tunnel.
+            // The receive loop and the sender race for each refused send, so tones go out until a
+            // refused send has put its frame through the tunnel.
             int polls = 0;
             VoiceServer.WaitFor(() =>
             {
