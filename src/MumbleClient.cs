@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -35,9 +36,10 @@ public class MumbleClient
 
     private readonly MumbleCrypt _crypt = new();
     /// <summary>
-    /// Holds the highest sequence seen per sender session. Packets at or below it are dropped.
+    /// Holds the highest sequence seen per sender session. Packets at or below it, by less than
+    /// half the 16-bit sequence space, are dropped.
     /// </summary>
-    private readonly Dictionary<uint, uint> _lastSeq = new();   // 接收按 session 的序号
+    private readonly ConcurrentDictionary<uint, uint> _lastSeq = new();   // 接收按 session 的序号
 
     public VoiceEngine? Voice { get; private set; }
     public bool AudioOk => Voice != null && (Voice.MicOk || Voice.SpkOk);
@@ -192,7 +194,7 @@ public class MumbleClient
                     // The wait is fixed at 800 ms. If the table is still empty then,
                     // JoinDefaultChannel only logs and nothing retries.
                     await Task.Delay(800);      // 等频道状态包到齐
-                    if (_running) JoinDefaultChannel();
+                    if (_running) lock (Channels) JoinDefaultChannel();
                 });
                 break;
             }
@@ -203,7 +205,7 @@ public class MumbleClient
                 // Channel updates without a name keep the name already known.
                 if (!string.IsNullOrEmpty(name))
                 {
-                    Channels[id] = name;
+                    lock (Channels) Channels[id] = name;
                     _log($"频道 {id}: {name}");
                 }
                 break;
@@ -212,7 +214,8 @@ public class MumbleClient
             {
                 uint session = (uint)r.Varint(1);
                 string name = r.Str(3);
-                if (!string.IsNullOrEmpty(name)) Users[session] = name;
+                // A name comes with a user new to this session, whose sequence starts again.
+                if (!string.IsNullOrEmpty(name)) { Users[session] = name; _lastSeq.TryRemove(session, out _); }
                 break;
             }
             case MCryptSetup:
@@ -256,7 +259,7 @@ public class MumbleClient
     public string[] ChannelNames()
     {
         var list = new List<string>();
-        foreach (var kv in Channels)
+        lock (Channels) foreach (var kv in Channels)
             if (!string.IsNullOrWhiteSpace(kv.Value)) list.Add(kv.Value.Trim());
         return list.ToArray();
     }
@@ -271,7 +274,7 @@ public class MumbleClient
 
         uint target = uint.MaxValue;
         string? targetName = null;
-        foreach (var kv in Channels)
+        lock (Channels) foreach (var kv in Channels)
         {
             // Channels is sorted by id, so with duplicate names the lowest id wins.
             if (kv.Value.Trim() == name) { target = kv.Key; targetName = kv.Value.Trim(); break; }
@@ -303,7 +306,7 @@ public class MumbleClient
         Freq = f;
         if (Channels.Count == 0) { LastError = "频道表还没到"; return false; }
 
-        foreach (var kv in Channels)
+        lock (Channels) foreach (var kv in Channels)
         {
             string ch = kv.Value.Trim();
             // Matches only a space-separated suffix: "ZUUU_TWR 118.700" matches "118.700", but
@@ -453,7 +456,8 @@ public class MumbleClient
             if (hdr >> 5 != 4) return;                                  // 类型4=Opus
             uint sess = (uint)ReadVarint(plain, ref pos);
             uint seq = (uint)ReadVarint(plain, ref pos);
-            if (_lastSeq.TryGetValue(sess, out uint last) && seq <= last)
+            // A step back of half the 16-bit sequence space or more is the sender wrapping to 0.
+            if (_lastSeq.TryGetValue(sess, out uint last) && seq <= last && last - seq < 0x8000)
                 return;                                                 // 旧包/乱序
             _lastSeq[sess] = seq;
 
@@ -498,9 +502,10 @@ public class MumbleClient
         }
         catch { return; }
 
-        // _udpFail is never reset, so after 8 failed sends every later frame of this client goes
-        // through the TCP tunnel.
-        if (_udp != null && _udpFail < 8)
+        // UDP is used only once the server has answered a UDP ping, as a dropped send does not
+        // fail. _udpFail is never reset, so after 8 failed sends every later frame of this client
+        // goes through the TCP tunnel.
+        if (_udp != null && _udpPingSeen && _udpFail < 8)
         {
             try
             {

@@ -132,7 +132,7 @@ namespace Rentatra.Client.Shared
             if (!SpkOk || opus == null || opus.Length == 0) return;
             try
             {
-                int n = _dec.Decode(opus.AsSpan(), _decBuf.AsSpan(), FrameSamples, false);
+                int n = _dec.Decode(opus.AsSpan(), _decBuf.AsSpan(), _decBuf.Length, false);
                 if (n <= 0) return;
                 RecvFrames++;
                 int bytes = n * 2;
@@ -155,7 +155,7 @@ namespace Rentatra.Client.Shared
             {
                 var pcm = new short[FrameSamples];
                 for (int i = 0; i < FrameSamples; i++) { pcm[i] = (short)(Math.Sin(phase) * 8000); phase += dp; }
-                EncodeFrame(pcm);
+                lock (_bufLock) EncodeFrame(pcm);
             }
         }
 

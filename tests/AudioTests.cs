@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Concentus;
+using Concentus.Enums;
 using Xunit;
 
 namespace Rentatra.Client.Shared.Tests;
@@ -26,6 +28,41 @@ public class AudioTests(VoiceServer server)
             VoiceServer.WaitFor(() => listener.Voice!.RecvFrames > 0, "收到测试音");
         }
         finally { speaker.Disconnect(); listener.Disconnect(); }
+    }
+
+    [Fact]
+    public void Hear_AfterSpeakersSequenceWrapsToZero()
+    {
+        var speaker = WithVoice("CCA511");
+        var listener = WithVoice("CCA512");
+        try
+        {
+            // 32768 frames of 20 ms are a little under 11 minutes: the last one's sequence is 0.
+            speaker.Voice!.SendTestTone(32768 * VoiceEngine.FrameMs);
+            VoiceServer.WaitFor(() => listener.Voice!.RecvFrames > 0, "收到长测试音");
+            Thread.Sleep(500);
+            long heard = listener.Voice!.RecvFrames;
+            speaker.Voice.SendTestTone();
+            VoiceServer.WaitFor(() => listener.Voice.RecvFrames > heard, "序号回绕后收到测试音");
+        }
+        finally { speaker.Disconnect(); listener.Disconnect(); }
+    }
+
+    [Fact]
+    public void Hear_DecodesPacketOfTwoFrames()
+    {
+        var voice = new VoiceEngine(_ => { });
+        Assert.True(voice.Start());
+        try
+        {
+            // A sender may put 40 ms of speech in one Opus packet.
+            var encoder = OpusCodecFactory.CreateEncoder(VoiceEngine.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP, null);
+            var packet = new byte[512];
+            int len = encoder.Encode(new short[2 * VoiceEngine.FrameSamples], 2 * VoiceEngine.FrameSamples, packet, packet.Length);
+            voice.PlayOpus(packet[..len]);
+            Assert.Equal(1, voice.RecvFrames);
+        }
+        finally { voice.Stop(); }
     }
 
     [Fact]
@@ -59,12 +96,14 @@ public class AudioTests(VoiceServer server)
     }
 
     [Fact]
-    public void Hear_ThroughTlsTunnel_WhenUdpCannotReachServer()
+    public void Hear_ThroughTlsTunnel_WhenUdpIsSilentlyDropped()
     {
-        // A plain TCP relay on another port: the client's UDP goes there, where nothing listens.
-        // Once its own voice falls back to the tunnel, the server sends it voice that way too.
+        // A plain TCP relay on another port, and on that port a UDP socket that takes the client's
+        // UDP and answers nothing, as a firewall that drops it would. Once the client's own voice
+        // goes through the tunnel, the server sends it voice that way too.
         var relay = new TcpListener(IPAddress.Loopback, 0);
         relay.Start();
+        using var dropped = new UdpClient(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)relay.LocalEndpoint).Port));
         _ = Task.Run(async () =>
         {
             using var inner = await relay.AcceptTcpClientAsync();
@@ -75,14 +114,8 @@ public class AudioTests(VoiceServer server)
         var speaker = WithVoice("CCA802");
         try
         {
-            // The receive loop and the sender race for each refused send, so tones go out until a
-            // refused send has put its frame through the tunnel.
-            int polls = 0;
-            VoiceServer.WaitFor(() =>
-            {
-                if (polls++ % 10 == 0) tunnelled.Voice!.SendTestTone();
-                return speaker.Voice!.RecvFrames > 0;
-            }, "隧道发出测试音");
+            tunnelled.Voice!.SendTestTone();
+            VoiceServer.WaitFor(() => speaker.Voice!.RecvFrames > 0, "隧道发出测试音");
             speaker.Voice!.SendTestTone();
             VoiceServer.WaitFor(() => tunnelled.Voice.RecvFrames > 0, "隧道收到测试音");
         }
