@@ -28,7 +28,7 @@ namespace Rentatra.Client.Shared
         /// At 32 kbit/s a 20 ms frame is about 80 bytes, well under this cap.
         /// </summary>
         private byte[] _encBuf = new byte[512];
-        private short[] _decBuf = new short[FrameSamples * 2];
+        private short[] _decBuf = new short[FrameSamples * 3];
         private WaveInEvent _mic;
         private WaveOutEvent _spk;
         private BufferedWaveProvider _playBuf;

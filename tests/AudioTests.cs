@@ -42,23 +42,29 @@ public class AudioTests(VoiceServer server)
             VoiceServer.WaitFor(() => listener.Voice!.RecvFrames > 0, "收到长测试音");
             Thread.Sleep(500);
             long heard = listener.Voice!.RecvFrames;
-            speaker.Voice.SendTestTone();
-            VoiceServer.WaitFor(() => listener.Voice.RecvFrames > heard, "序号回绕后收到测试音");
+            // The server holds back a speaker over its bandwidth for a few seconds, so tones go out
+            // until one is heard.
+            int polls = 0;
+            VoiceServer.WaitFor(() =>
+            {
+                if (polls++ % 20 == 0) speaker.Voice.SendTestTone();
+                return listener.Voice.RecvFrames > heard;
+            }, "序号回绕后收到测试音");
         }
         finally { speaker.Disconnect(); listener.Disconnect(); }
     }
 
     [Fact]
-    public void Hear_DecodesPacketOfTwoFrames()
+    public void Hear_DecodesPacketLongerThanOneFrame()
     {
         var voice = new VoiceEngine(_ => { });
         Assert.True(voice.Start());
         try
         {
-            // A sender may put 40 ms of speech in one Opus packet.
+            // A sender may put up to 60 ms of speech in one Opus packet.
             var encoder = OpusCodecFactory.CreateEncoder(VoiceEngine.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP, null);
             var packet = new byte[512];
-            int len = encoder.Encode(new short[2 * VoiceEngine.FrameSamples], 2 * VoiceEngine.FrameSamples, packet, packet.Length);
+            int len = encoder.Encode(new short[3 * VoiceEngine.FrameSamples], 3 * VoiceEngine.FrameSamples, packet, packet.Length);
             voice.PlayOpus(packet[..len]);
             Assert.Equal(1, voice.RecvFrames);
         }
