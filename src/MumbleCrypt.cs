@@ -17,8 +17,8 @@ namespace Rentatra.Client.Shared
         private readonly object _lock = new object();
 
         public bool Ready { get; private set; }
-        public byte[] EncryptIv { get; private set; } = new byte[16];
-        public byte[] DecryptIv { get; private set; } = new byte[16];
+        public byte[] EncryptIv { get; private set; } = new byte[BlockSize];
+        public byte[] DecryptIv { get; private set; } = new byte[BlockSize];
         private byte[] _decHistory = new byte[256];
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace Rentatra.Client.Shared
         }
 
         // ---- GF(2^128) 辅助 ----
-        private static byte[] Xor(byte[] a, byte[] b, int len = 16)
+        private static byte[] Xor(byte[] a, byte[] b, int len = BlockSize)
         {
             var o = new byte[len];
             for (int i = 0; i < len; i++) o[i] = (byte)(a[i] ^ b[i]);
@@ -107,7 +107,7 @@ namespace Rentatra.Client.Shared
         // =========================
         private byte[] OcbEncrypt(byte[] plain, byte[] nonce, out byte[] tag)
         {
-            byte[] delta = E((byte[])nonce.Clone());
+            byte[] delta = E(nonce);
             byte[] hash = new byte[BlockSize];
             // There is always room for one whole block, even for empty input: 40 bytes gives 48,
             // and 0 gives 16.
@@ -131,7 +131,7 @@ namespace Rentatra.Client.Shared
 
             int n = plain.Length - i;
             S2(delta);
-            byte[] len128 = new byte[16];
+            byte[] len128 = new byte[BlockSize];
             // The tail length goes into the low 8 bytes as a bit count, so n = 8 is written as 64.
             WriteBe64(len128, 8, (ulong)n * 8);     // 剩余长度按位数写入
             byte[] t2 = E(Xor(len128, delta));
@@ -164,7 +164,7 @@ namespace Rentatra.Client.Shared
         // =========================
         private byte[] OcbDecrypt(byte[] encrypted, byte[] nonce, int lenPlain, out byte[] tag)
         {
-            byte[] delta = E((byte[])nonce.Clone());
+            byte[] delta = E(nonce);
             byte[] hash = new byte[BlockSize];
             byte[] dec = new byte[lenPlain];
             int i = 0;
@@ -183,7 +183,7 @@ namespace Rentatra.Client.Shared
 
             int n = lenPlain - i;
             S2(delta);
-            byte[] len128 = new byte[16];
+            byte[] len128 = new byte[BlockSize];
             WriteBe64(len128, 8, (ulong)n * 8);     // 同加密侧
             byte[] t2 = E(Xor(len128, delta));
 
@@ -215,11 +215,11 @@ namespace Rentatra.Client.Shared
             if (!Ready) throw new InvalidOperationException("crypt 尚未 setup");
             IncrementIv(EncryptIv, 0);
             byte[] cipher = OcbEncrypt(plain, EncryptIv, out byte[] tag);
-            var src = new byte[4 + cipher.Length];
-            src[0] = EncryptIv[0];
-            src[1] = tag[0]; src[2] = tag[1]; src[3] = tag[2];
-            Array.Copy(cipher, 0, src, 4, cipher.Length);
-            return src;
+            var packet = new byte[4 + cipher.Length];
+            packet[0] = EncryptIv[0];
+            packet[1] = tag[0]; packet[2] = tag[1]; packet[3] = tag[2];
+            Array.Copy(cipher, 0, packet, 4, cipher.Length);
+            return packet;
         }
 
         // ============================================================
@@ -327,7 +327,7 @@ namespace Rentatra.Client.Shared
         /// </summary>
         private byte[] OcbProbe(byte[] plain, byte[] nonce, out byte[] tag)
         {
-            return OcbEncrypt(plain, (byte[])nonce.Clone(), out tag);
+            return OcbEncrypt(plain, nonce, out tag);
         }
         private static bool Same(byte[] a, byte[] b)
         {
