@@ -136,9 +136,9 @@ namespace Rentatra.Client.Shared
                 if (n <= 0) return;
                 RecvFrames++;
                 int bytes = n * 2;
-                var bytes2 = new byte[bytes];
-                Buffer.BlockCopy(_decBuf, 0, bytes2, 0, bytes);
-                _playBuf.AddSamples(bytes2, 0, bytes);
+                var pcmBytes = new byte[bytes];
+                Buffer.BlockCopy(_decBuf, 0, pcmBytes, 0, bytes);
+                _playBuf.AddSamples(pcmBytes, 0, bytes);
             }
             catch { }
         }
