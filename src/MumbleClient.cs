@@ -172,14 +172,14 @@ public class MumbleClient
                 break;
             case MReject:
             {
-                int ty = (int)r.Varint(1); string why = r.Str(2);
+                int rejectType = (int)r.Varint(1); string why = r.Str(2);
                 Rejected = true;
                 LastError = why;
                 // A rejection because the name is already in use gets a callsign-specific message.
                 if (why.Contains("already in use", StringComparison.OrdinalIgnoreCase) ||
                     why.Contains("已在使用", StringComparison.OrdinalIgnoreCase))
                     LastError = $"语音昵称 {_cfg.Callsign} 已在线（别处已用同一呼号登录语音）";
-                _log($"语音被拒绝(type={ty}): {why}");
+                _log($"语音被拒绝(type={rejectType}): {why}");
                 _running = false;
                 break;
             }
@@ -249,9 +249,9 @@ public class MumbleClient
     {
         // "ZUUU_TWR" gives "TWR" and is accepted; "_TWR" is rejected because the underscore is at
         // index 0. The comparison is case-sensitive, so the caller uppercases first.
-        int us = cs.LastIndexOf('_');
-        if (us <= 0) return false;
-        string pos = cs[(us + 1)..];
+        int underscore = cs.LastIndexOf('_');
+        if (underscore <= 0) return false;
+        string pos = cs[(underscore + 1)..];
         return pos is "TWR" or "GND" or "DEL" or "APP" or "DEP" or "CTR" or "SUP" or "OBS";
     }
 
@@ -362,9 +362,9 @@ public class MumbleClient
         if (Voice != null) return;
 
         // 先验证本机能不能正确加密出服务器期望的字节，自检不过就不开音频。
-        var st = MumbleCrypt.SelfTest();
+        var selfTestError = MumbleCrypt.SelfTest();
         // Voice stays null here, so a later CryptSetup runs the self-test again.
-        if (st != null) { _log($"语音加密自检失败（{st}），音频不启用"); return; }
+        if (selfTestError != null) { _log($"语音加密自检失败（{selfTestError}），音频不启用"); return; }
 
         Voice = new VoiceEngine(_log);
         if (!Voice.Start()) { Voice = null; return; }
