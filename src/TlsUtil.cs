@@ -19,7 +19,7 @@ namespace Rentatra.Client.Shared
             // custom-root check.
             var col = new X509Certificate2Collection();
             string file = string.IsNullOrEmpty(path) ? "rentatra-ca.crt" : path;
-            string local = System.IO.Path.Combine(AppContext.BaseDirectory, file);
+            string local = Path.Combine(AppContext.BaseDirectory, file);
             if (File.Exists(local))
             {
                 col.ImportFromPem(File.ReadAllText(local).AsSpan());
@@ -81,7 +81,7 @@ namespace Rentatra.Client.Shared
         /// <summary>
         /// Lists the overall status first, then the status of each element, for the log.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> ChainErrors(X509Chain c)
+        private static IEnumerable<string> ChainErrors(X509Chain c)
         {
             foreach (var st in c.ChainStatus) yield return st.Status + "/" + st.StatusInformation.Trim();
             foreach (var el in c.ChainElements)
